@@ -1,0 +1,4 @@
+namespace EvroRix.Updater.Classes
+{
+    public delegate void DoubleProgressChangedEventHandler(object sender, DoubleProgressEventArgs e);
+}
