@@ -140,6 +140,16 @@ namespace iolib.DeviceImplementations
             return packet.DataBlock[0];
         }
         
+        public DeviceStatus GetStatus()
+        {
+            Packet response = ProcessCommand(0x07, null, true);
+
+            if (response.ResultCode != ERR_NONE)
+                throw new InvalidOperationException();
+
+            return new DeviceStatus(response.DataBlock);
+        }
+
         public string GetVersion()
         {
             Packet response = ProcessCommand(0x02, null, false);

@@ -12,5 +12,38 @@ namespace iolib.DeviceImplementations
         {
 
         }
+
+        public void Open()
+        {
+        }
+
+        public string GetSerial()
+        {
+            return null;
+        }
+
+        public byte[] GetSerialBytes()
+        {
+            return null;
+        }
+
+        public byte SetAesKey(byte[] key, byte[] defaultSalt, byte[] salt)
+        {
+            return 0;
+        }
+
+        public void InitUrmium()
+        {
+        }
+
+        public DeviceStatus GetStatus()
+        {
+            return null;
+        }
+
+        public byte WriteMeasureCommand()
+        {
+            return 0;
+        }
     }
 }

@@ -562,5 +562,20 @@ namespace iolib.DeviceImplementations
         {
             return 0;
         }
+
+        DeviceStatus ICyvotroDevice.GetStatus()
+        {
+            return GetStatus();
+        }
+
+        public void InitUrmium()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public byte WriteMeasureCommand()
+        {
+            throw new InvalidOperationException();
+        }
     }
 }

@@ -149,6 +149,21 @@ namespace iolib.DeviceImplementations
             throw new InvalidOperationException();
         }
 
+        public void InitUrmium()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public DeviceStatus GetStatus()
+        {
+            throw new InvalidOperationException();
+        }
+
+        public byte WriteMeasureCommand()
+        {
+            throw new InvalidOperationException();
+        }
+
         public void SetPlazmaTask(int freqStart, int freqEnd, short time, byte distance, string name)
         {
             throw new InvalidOperationException();
