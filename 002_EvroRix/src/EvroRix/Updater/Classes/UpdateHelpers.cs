@@ -85,3 +85,22 @@ namespace EvroRix.Updater.Classes
         }
     }
 }
+
+namespace EvroRix.Updater.Classes
+{
+    /// <summary>
+    /// Hex text of hashes in the update map file
+    /// </summary>
+    public static class HexHelper
+    {
+        public static string ByteArrayToString(IEnumerable<byte> bytes)
+        {
+            return string.Concat(bytes.Select(b => b.ToString("x2")));
+        }
+
+        public static byte[] StringToByteArray(string hex)
+        {
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+        }
+    }
+}
