@@ -21,7 +21,7 @@ namespace EvroRix.Updater.Classes
             {
                 var item = new HashItem();
                 var relativePath = file.Substring(path.Length);
-                if (relativePath.StartsWith("\\"))
+                if (relativePath.StartsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     relativePath = relativePath.Substring(1);
                 }
