@@ -4,6 +4,7 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using EvroRix.Updater.Classes;
+using language.LanguageService;
 
 namespace Stubs
 {
@@ -40,6 +41,7 @@ namespace Stubs
 
             Host = new ServiceHost(Service, new Uri(BaseAddress));
             Host.AddServiceEndpoint(typeof(IUpdateService), new BasicHttpBinding(), "UpdateService.svc");
+            Host.AddServiceEndpoint(typeof(ILanguageService), new BasicHttpBinding(), "LanguageService.svc");
             // The root address answers with the host's help page, enough for UpdateApp.UseInternet.
             Host.AddServiceEndpoint(typeof(IDataService), new WebHttpBinding(), "").EndpointBehaviors.Add(new WebHttpBehavior());
             Host.Open();
