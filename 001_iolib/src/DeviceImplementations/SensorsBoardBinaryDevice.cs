@@ -264,7 +264,7 @@ namespace iolib.DeviceImplementations
         {
             using (MemoryStream texto = new MemoryStream())
             {
-                using (StreamWriter writer = new StreamWriter(texto))
+                using (BinaryWriter writer = new BinaryWriter(texto))
                 {
                     writer.Write((int)(isStart ? 0 : 1));
                     writer.Write(freq);
@@ -275,17 +275,6 @@ namespace iolib.DeviceImplementations
 
                 if (response.ResultCode != ERR_NONE)
                     throw new InvalidOperationException();
-            }
-
-
-            using (MemoryStream ms = new MemoryStream())
-            {
-                using (BinaryReader reader = new BinaryReader(ms))
-                {
-                    reader.ReadInt32();//id
-                    reader.ReadInt16(); // index
-                    return;
-                }
             }
         }
 
@@ -310,8 +299,7 @@ namespace iolib.DeviceImplementations
 
         public void RunEcg(short ecqFreq)
         {
-            // Always sends 50; the argument is not passed on. The same holds for RunSgr.
-            ToggleEcgAndSgr(1, 50);
+            ToggleEcgAndSgr(1, ecqFreq);
         }
 
         public void StopEcg()
@@ -321,7 +309,7 @@ namespace iolib.DeviceImplementations
 
         public void RunSgr(short ecgFreq)
         {
-            ToggleEcgAndSgr(2, 50);
+            ToggleEcgAndSgr(2, ecgFreq);
         }
 
         public UltrasoundMinMaxResult StopSgr()
