@@ -255,7 +255,7 @@ namespace Tests
             Reply(0x10, "");
             Driver.ToggleFingerprint(true);
             AssertSent(0x10, 0, "A501");
-            Reply(8, "01 0300 0300 0000 AABBCC 0000");
+            Reply(8, "01 0300 0300 0000 AABBCC");
             Assert.Equal(Hex("AABBCC"), Driver.GetFingerprintImage(3));
             AssertSent(8, 0, "03000000");
         }

@@ -143,9 +143,7 @@ namespace iolib.DeviceImplementations
                     reader.ReadInt16();//length
                     reader.ReadInt16();//rez
 
-                    // Reads length minus 9, not minus 7, so the last two bytes of the block are
-                    // left out of the image.
-                    return reader.ReadBytes(response.DataBlock.Length - 9);//image
+                    return reader.ReadBytes(response.DataBlock.Length - 7);//image
                 }
             }
         }
