@@ -11,7 +11,7 @@ namespace Tests
     public class LocalizationTests
     {
         readonly UpdateServerFixture Fixture;
-        readonly string LanguagesPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cyvotro corporate\\Languages");
+        readonly string LanguagesPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cyvotro corporate", "Languages");
 
         public LocalizationTests(UpdateServerFixture fixture)
         {

@@ -156,29 +156,24 @@ namespace Tests
             }
         }
 
-        // Under Mono, UseShellExecute starts an executable file directly (a plain file fails with "Access denied").
+        // As the app does: the downloaded Updater.exe runs alone. Under Mono the program it starts afterwards must be an executable file.
         [Fact]
-        public void UpdaterExeBringsOutdatedFolderUpToDate()
+        public void DownloadedUpdaterBringsOutdatedFolderUpToDate()
         {
             string install = UpdateServerFixture.Folder("updated", true);
-            var startInfo = new ProcessStartInfo("mono", $"Updater.exe {Project} \"{install}\" /bin/true")
+            UpdateApp.CheckAndDownloadUpdater();
+            UpdateApp.StartUpdater(Project, install, "/bin/true");
+            // A checker keeps the tables it read, so each look takes a new one; a file being moved aside can vanish under it.
+            bool Needed()
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-            };
-            using (Process updater = Process.Start(startInfo))
-            {
-                bool exited = updater.WaitForExit(60000);
-                if (!exited)
-                {
-                    Process.GetProcessById(updater.Id).Kill();
-                }
-                Assert.True(exited);
-                Assert.Equal(0, updater.ExitCode);
-                Assert.EndsWith("Starting /bin/true", updater.StandardOutput.ReadToEnd().Trim());
+                try { return new UpdateChecker(install, Project).IsUpdateNeed(); } catch (IOException) { return true; }
             }
-            Assert.False(new UpdateChecker(install, Project).IsUpdateNeed());
+            Stopwatch waited = Stopwatch.StartNew();
+            while (Needed() && waited.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                System.Threading.Thread.Sleep(500);
+            }
+            Assert.False(Needed());
             Assert.Equal("two", File.ReadAllText(Path.Combine(install, "sub", "b.txt")));
         }
     }

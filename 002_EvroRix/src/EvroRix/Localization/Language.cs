@@ -27,7 +27,7 @@ namespace EvroRix.Localization
         private static Dictionary<string, string> InterfaceStrings { get; set; } = new Dictionary<string, string>();
 
         private static string LanguagesPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cyvotro corporate\\Languages");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cyvotro corporate", "Languages");
 
         private static string DefaultLanguagePath => Path.Combine(LanguagesPath, "default");
 

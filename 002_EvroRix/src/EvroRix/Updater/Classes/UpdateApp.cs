@@ -31,7 +31,7 @@ namespace EvroRix.Updater.Classes
         }
 
         public static string UpdaterPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cyvotro corporate\\Updater", "Updater.exe");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Cyvotro corporate", "Updater", "Updater.exe");
 
         public static void CheckAndDownloadUpdater()
         {

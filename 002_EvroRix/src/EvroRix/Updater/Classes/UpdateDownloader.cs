@@ -10,7 +10,7 @@ namespace EvroRix.Updater.Classes
         public string Project { get; private set; }
         public string DownloadPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Cyvotro corporate\\Updater",
+            "Cyvotro corporate", "Updater",
             Project);
 
         public event DoubleProgressChangedEventHandler ProgressChanged;
