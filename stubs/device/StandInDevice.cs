@@ -162,14 +162,14 @@ namespace DeviceStandIn
             reader?.Join();
             port?.Close();
             Registry.LocalMachine.DeleteSubKeyTree(usbKey, false);
-            if (socat != null && !socat.HasExited)
-            {
-                socat.Kill();
-                socat.WaitForExit();
-            }
-            socat?.Dispose();
             if (socat != null)
             {
+                if (!socat.HasExited)
+                {
+                    socat.Kill();
+                    socat.WaitForExit();
+                }
+                socat.Dispose();
                 File.Delete(link);
                 File.Delete(peer);
             }
