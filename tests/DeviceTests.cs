@@ -132,6 +132,8 @@ namespace Tests
             Assert.True(Driver.Block(false, "ABCDEFGHIJKL"));
             AssertSent(9, 1, "00 4142434445464748494A4B4C");
             Assert.Throws<InvalidOperationException>(() => Driver.Block(false, "ABCDEFGHIJK"));
+            Assert.True(Driver.Block(true, null));
+            AssertSent(9, 1, "01");
         }
 
         [Fact]
@@ -307,6 +309,8 @@ namespace Tests
             Reply(4, "");
             Assert.True(Driver.InitCodes("S", new[] { "A", "B" }, "U"));
             Assert.Equal(new[] { "4:S", "4:ABU" }, Stand.Requests.Select(p => p.Command + ":" + Encoding.ASCII.GetString(p.DataBlock)));
+            Assert.True(Driver.InitCodes("S", new[] { "A" }, null));
+            AssertSent(4, 0, "41");
         }
 
         [Fact]

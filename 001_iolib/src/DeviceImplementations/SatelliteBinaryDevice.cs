@@ -94,14 +94,14 @@ namespace iolib.DeviceImplementations
 
         public bool Block(bool block, string unblockCode)
         {
-            // The 12 character code is only checked when unblocking; on a block request the code
-            // is still encoded below.
+            // The 12 character code is only checked when unblocking; a block request may leave it
+            // null, and then sends the flag byte alone.
             if (!block)
             {
                 if (string.IsNullOrEmpty(unblockCode) || (unblockCode.Length != 12))
                     throw new InvalidOperationException();
             }
-            byte[] blockBytes = Encoding.ASCII.GetBytes(unblockCode);
+            byte[] blockBytes = Encoding.ASCII.GetBytes(unblockCode ?? string.Empty);
             byte[] payload = new byte[blockBytes.Length + 1];
             // Payload is one flag byte (1 block, 0 unblock) followed by the ASCII code.
             payload[0] = (byte)(block ? 1 : 0);

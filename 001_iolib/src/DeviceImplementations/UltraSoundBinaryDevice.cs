@@ -102,9 +102,9 @@ namespace iolib.DeviceImplementations
                     byte[] codeBytes = System.Text.Encoding.ASCII.GetBytes(code);
                     rawPacket.Write(codeBytes, 0, codeBytes.Length);
                 }
-                // Unlike the other devices, the unblock code is always written, so it must not be
-                // null.
-                byte[] unblockBytes = System.Text.Encoding.ASCII.GetBytes(unblockCode);
+                // Unlike the other devices, the unblock code is always written; a null code adds
+                // nothing.
+                byte[] unblockBytes = System.Text.Encoding.ASCII.GetBytes(unblockCode ?? string.Empty);
                 rawPacket.Write(unblockBytes, 0, unblockBytes.Length);
                 byte[] data = rawPacket.ToArray();
 
