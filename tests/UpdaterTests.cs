@@ -95,6 +95,10 @@ namespace Tests
             Assert.Equal("two", File.ReadAllText(Path.Combine(install, "sub", "b.txt")));
             Assert.Equal("three", File.ReadAllText(Path.Combine(install, "c.txt")));
             Assert.Empty(Directory.GetFiles(install, "*.backup", SearchOption.AllDirectories));
+            string kept = UpdateServerFixture.Folder("kept", true);
+            diff.Items["sub/b.txt"].OriginalHash = new byte[20];
+            Assert.Throws<InvalidOperationException>(() => new UpdateInstaller(updatePath, kept).InstallDiff(diff));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(kept, "sub", "b.txt")));
             diff.Items.Values.First().OriginalPath = "../a.txt";
             Assert.Throws<InvalidOperationException>(() => new UpdateInstaller(updatePath, install).InstallDiff(diff));
         }

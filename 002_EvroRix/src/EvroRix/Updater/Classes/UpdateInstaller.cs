@@ -56,14 +56,27 @@ namespace EvroRix.Updater.Classes
                 {
                     File.Move(destinationFilePath, backupFilePath);
                 }
-                // Extract file
-                ZipFile.ExtractToDirectory(sourceFile, destinationDirectoryPath);
-                // Compute new file hash
-                var newHash = HashHelper.ComputeHash(destinationFilePath);
-                // Compare new file hash with desired hash
-                if (comparer.Compare(newHash, item.OriginalHash) != 0)
+                try
                 {
-                    throw new InvalidOperationException("Install checksum failed");
+                    // Extract file
+                    ZipFile.ExtractToDirectory(sourceFile, destinationDirectoryPath);
+                    // Compute new file hash
+                    var newHash = HashHelper.ComputeHash(destinationFilePath);
+                    // Compare new file hash with desired hash
+                    if (comparer.Compare(newHash, item.OriginalHash) != 0)
+                    {
+                        throw new InvalidOperationException("Install checksum failed");
+                    }
+                }
+                catch
+                {
+                    // Restore the original file from its backup
+                    if (File.Exists(backupFilePath))
+                    {
+                        File.Delete(destinationFilePath);
+                        File.Move(backupFilePath, destinationFilePath);
+                    }
+                    throw;
                 }
                 if (File.Exists(backupFilePath))
                 {
