@@ -33,9 +33,11 @@ namespace SatteliteApp
                 var serial = Satellite.GetSerial();
                 // Registers the serial with the local service and marks it connected, as the
                 // search worker does on reconnect.
-                var silva = new SatelliteServiceClient();
-                silva.AddSatellite(serial);
-                silva.SetDeviceConnection(serial, true);
+                using (var silva = new SatelliteServiceClient())
+                {
+                    silva.AddSatellite(serial);
+                    silva.SetDeviceConnection(serial, true);
+                }
                 Title = EvroRix.Localization.Language.GetInterfaceString("AppTitle") + " [" + serial + "]";
             }
 
@@ -173,8 +175,11 @@ namespace SatteliteApp
                 {
                     var serial = Satellite.GetSerial();
                     var status = Satellite.GetStatus();
-                    var silva = new SatelliteServiceClient();
-                    var si = silva.GetInfo(serial);
+                    SatelliteInfo si;
+                    using (var silva = new SatelliteServiceClient())
+                    {
+                        si = silva.GetInfo(serial);
+                    }
                     if (si != null && si.State == SatelliteState.InProgress)
                     {
                         deviceIcon = new Uri($"pack://application:,,,/SatelliteApp;component/Images/Scanning.png");
@@ -253,14 +258,16 @@ namespace SatteliteApp
                             // Assigned only after the unlock sequence succeeds, so the device
                             // worker never sees a half-initialized device.
                             Satellite = device;
-                            var silva = new SatelliteServiceClient();
-                            silva.AddSatellite(serial);
-                            silva.SetDeviceConnection(serial, true);
+                            using (var silva = new SatelliteServiceClient())
+                            {
+                                silva.AddSatellite(serial);
+                                silva.SetDeviceConnection(serial, true);
+                            }
                             // UI elements may only be touched on the dispatcher thread.
                             this.Dispatcher.Invoke(() =>
                             {
                                 UpdateIcons();
-                                Title = EvroRix.Localization.Language.GetInterfaceString("AppTitle") + " [" + Satellite.GetSerial() + "]";
+                                Title = EvroRix.Localization.Language.GetInterfaceString("AppTitle") + " [" + serial + "]";
                             });
                         }
                     }
@@ -287,11 +294,16 @@ namespace SatteliteApp
                 Thread.Sleep(DefaultWaitTime);
                 // UpdateIcons takes LockObject on the UI thread. This call must stay outside the
                 // lock below, or the worker would block on the UI thread while holding the lock it
-                // needs.
-                this.Dispatcher.Invoke(() =>
+                // needs. A device or service failure here is met again below, where it drops the
+                // device.
+                try
                 {
-                    UpdateIcons();
-                });
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        UpdateIcons();
+                    });
+                }
+                catch { }
 
                 lock (LockObject)
                 {
@@ -302,10 +314,13 @@ namespace SatteliteApp
                     {
                         var status = Satellite.GetStatus();
                         var serial = Satellite.GetSerial();
-                        var silva = new SatelliteServiceClient();
-                        silva.SetStatus(serial, status.Data);
+                        SatelliteInfo si;
+                        using (var silva = new SatelliteServiceClient())
+                        {
+                            silva.SetStatus(serial, status.Data);
 
-                        var si = silva.GetInfo(serial);
+                            si = silva.GetInfo(serial);
+                        }
                         // The measure command is sent only while the service reports a scan in
                         // progress and phones are connected, and it is repeated every cycle.
                         if (si != null && si.State == SatelliteState.InProgress && status.IsPhonesConnected)
@@ -324,7 +339,9 @@ namespace SatteliteApp
                         // The search worker picks the device up again on its next cycle.
                         Satellite = null;
                         
-                        this.Dispatcher.Invoke(() =>
+                        // Not waited for: the lock is held here, and UpdateIcons may be waiting
+                        // for it on the UI thread.
+                        this.Dispatcher.InvokeAsync(() =>
                         {
                             SatelliteMainWindow.Title = "Cyvotro Satellite";
                         });
