@@ -101,11 +101,13 @@ namespace EvroRix.Localization
         /// </summary>
         public static void DownloadLanguage(int languageId)
         {
-            var client = Client;
-            var name = client.GetLanguageList().First(item => item.Id == languageId).Name;
-            var strings = MergedProjects.Select(project => client.GetInterfaceStrings(languageId, project.ToString()));
-            Directory.CreateDirectory(LanguagesPath);
-            File.WriteAllBytes(LanguagePath(languageId), LanguageEncrypt.Encrypt(name + "\n" + string.Join("\n", strings)));
+            using (var client = Client)
+            {
+                var name = client.GetLanguageList().First(item => item.Id == languageId).Name;
+                var strings = MergedProjects.Select(project => client.GetInterfaceStrings(languageId, project.ToString()));
+                Directory.CreateDirectory(LanguagesPath);
+                File.WriteAllBytes(LanguagePath(languageId), LanguageEncrypt.Encrypt(name + "\n" + string.Join("\n", strings)));
+            }
         }
 
         public static void MakeDefaultLanguage(int languageId)
@@ -135,7 +137,10 @@ namespace EvroRix.Localization
         {
             try
             {
-                return Client.GetLanguageList();
+                using (var client = Client)
+                {
+                    return client.GetLanguageList();
+                }
             }
             catch (Exception)
             {
