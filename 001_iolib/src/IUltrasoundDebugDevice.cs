@@ -35,7 +35,7 @@ namespace iolib
         IEnumerable<SpectrometrResult> GetSpectrometrData();
 
         byte GetPulseAndOxy(bool isPulse, bool isOxy);
-        void ToggleFreq(bool isStart, int freq, byte circle);
+        void ToggleFreq(bool isStart, int freq, byte cycle);
         void SetupPulse(byte background, byte measure, byte power);
 
         void ToggleFingerprint(bool isStart);

@@ -62,12 +62,12 @@ namespace iolib.DeviceImplementations
             ActivationInfo[] result = new ActivationInfo[activationsCount];
             for (int i = 0; i < activationsCount; i++)
             {
-                byte[] serialcode = new byte[7];
-                Array.Copy(packet.DataBlock, 7 * i, serialcode, 0, 7);
+                byte[] record = new byte[7];
+                Array.Copy(packet.DataBlock, 7 * i, record, 0, 7);
                 result[i] = new ActivationInfo
                 {
-                    Index = serialcode[0],
-                    Date = new DateTime(BitConverter.ToInt16(serialcode, 3), serialcode[2], serialcode[1], serialcode[5], serialcode[6], 0),
+                    Index = record[0],
+                    Date = new DateTime(BitConverter.ToInt16(record, 3), record[2], record[1], record[5], record[6], 0),
                 };
             }
             return result;
@@ -81,14 +81,14 @@ namespace iolib.DeviceImplementations
                 throw new InvalidOperationException();
             DateTime systemTime = DateTime.Now;
             byte[] code = Encoding.ASCII.GetBytes(activationCode);
-            byte[] dtime = BitConverter.GetBytes((ushort)systemTime.Year);
+            byte[] year = BitConverter.GetBytes((ushort)systemTime.Year);
             // Time layout is day, month, year low byte, year high byte, hour, minute, the same 6
             // byte order used by SetSystemTime and GetSystemTime.
-            byte[] data = new byte[] { (byte)systemTime.Day, (byte)systemTime.Month, dtime[0], dtime[1], (byte)systemTime.Hour, (byte)systemTime.Minute };
-            byte[] textToBytes = new byte[code.Length + data.Length];
-            code.CopyTo(textToBytes, 0);
-            data.CopyTo(textToBytes, code.Length);
-            Packet packet = ProcessCommand(0x08, textToBytes, true);
+            byte[] data = new byte[] { (byte)systemTime.Day, (byte)systemTime.Month, year[0], year[1], (byte)systemTime.Hour, (byte)systemTime.Minute };
+            byte[] payload = new byte[code.Length + data.Length];
+            code.CopyTo(payload, 0);
+            data.CopyTo(payload, code.Length);
+            Packet packet = ProcessCommand(0x08, payload, true);
             return packet.ResultCode == ERR_NONE;
         }
 

@@ -258,18 +258,18 @@ namespace iolib.DeviceImplementations
                 throw new InvalidOperationException();
         }
 
-        public void ToggleFreq(bool isStart, int freq, byte circle)
+        public void ToggleFreq(bool isStart, int freq, byte cycle)
         {
-            using (MemoryStream texto = new MemoryStream())
+            using (MemoryStream rawPacket = new MemoryStream())
             {
-                using (BinaryWriter writer = new BinaryWriter(texto))
+                using (BinaryWriter writer = new BinaryWriter(rawPacket))
                 {
                     writer.Write((int)(isStart ? 0 : 1));
                     writer.Write(freq);
-                    writer.Write((int)circle);
+                    writer.Write((int)cycle);
                 }
 
-                Packet response = ProcessCommand(0x0C, texto.ToArray(), false);
+                Packet response = ProcessCommand(0x0C, rawPacket.ToArray(), false);
 
                 if (response.ResultCode != ERR_NONE)
                     throw new InvalidOperationException();
@@ -282,9 +282,9 @@ namespace iolib.DeviceImplementations
             {
                 // The frequency is sent as a 2 byte little-endian value after the mode flag (0
                 // stop, 1 ECG, 2 skin response).
-                byte[] id = BitConverter.GetBytes(ecgFreq);
+                byte[] ecgFreqBytes = BitConverter.GetBytes(ecgFreq);
                 rawPacket.WriteByte(startFlag);
-                rawPacket.Write(id, 0, id.Length);
+                rawPacket.Write(ecgFreqBytes, 0, ecgFreqBytes.Length);
 
                 Packet response = ProcessCommand(0x0E, rawPacket.ToArray(), false);
 

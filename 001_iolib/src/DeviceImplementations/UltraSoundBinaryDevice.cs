@@ -127,14 +127,14 @@ namespace iolib.DeviceImplementations
             // Payload is a start flag, a 4 byte little-endian frequency in Hz and a 2 byte cycle
             // count; negative inputs wrap through the unsigned casts.
             byte[] freqHz = BitConverter.GetBytes((UInt32)freq);
-            byte[] circle = BitConverter.GetBytes((UInt16)cycle);
+            byte[] cycleBytes = BitConverter.GetBytes((UInt16)cycle);
 
-            using (MemoryStream texto = new MemoryStream())
+            using (MemoryStream rawPacket = new MemoryStream())
             {
-                texto.WriteByte(startByte);
-                texto.Write(freqHz, 0, freqHz.Length);
-                texto.Write(circle, 0, circle.Length);
-                Packet response = ProcessCommand(8, texto.ToArray(), false);
+                rawPacket.WriteByte(startByte);
+                rawPacket.Write(freqHz, 0, freqHz.Length);
+                rawPacket.Write(cycleBytes, 0, cycleBytes.Length);
+                Packet response = ProcessCommand(8, rawPacket.ToArray(), false);
                 if (response.ResultCode != ERR_NONE)
                 {
                     System.Windows.MessageBox.Show(response.ResultCode.ToString());

@@ -33,10 +33,10 @@ namespace SatteliteApp
                 var serial = Satellite.GetSerial();
                 // Registers the serial with the local service and marks it connected, as the
                 // search worker does on reconnect.
-                using (var silva = new SatelliteServiceClient())
+                using (var client = new SatelliteServiceClient())
                 {
-                    silva.AddSatellite(serial);
-                    silva.SetDeviceConnection(serial, true);
+                    client.AddSatellite(serial);
+                    client.SetDeviceConnection(serial, true);
                 }
                 Title = EvroRix.Localization.Language.GetInterfaceString("AppTitle") + " [" + serial + "]";
             }
@@ -176,9 +176,9 @@ namespace SatteliteApp
                     var serial = Satellite.GetSerial();
                     var status = Satellite.GetStatus();
                     SatelliteInfo si;
-                    using (var silva = new SatelliteServiceClient())
+                    using (var client = new SatelliteServiceClient())
                     {
-                        si = silva.GetInfo(serial);
+                        si = client.GetInfo(serial);
                     }
                     if (si != null && si.State == SatelliteState.InProgress)
                     {
@@ -258,10 +258,10 @@ namespace SatteliteApp
                             // Assigned only after the unlock sequence succeeds, so the device
                             // worker never sees a half-initialized device.
                             Satellite = device;
-                            using (var silva = new SatelliteServiceClient())
+                            using (var client = new SatelliteServiceClient())
                             {
-                                silva.AddSatellite(serial);
-                                silva.SetDeviceConnection(serial, true);
+                                client.AddSatellite(serial);
+                                client.SetDeviceConnection(serial, true);
                             }
                             // UI elements may only be touched on the dispatcher thread.
                             this.Dispatcher.Invoke(() =>
@@ -315,11 +315,11 @@ namespace SatteliteApp
                         var status = Satellite.GetStatus();
                         var serial = Satellite.GetSerial();
                         SatelliteInfo si;
-                        using (var silva = new SatelliteServiceClient())
+                        using (var client = new SatelliteServiceClient())
                         {
-                            silva.SetStatus(serial, status.Data);
+                            client.SetStatus(serial, status.Data);
 
-                            si = silva.GetInfo(serial);
+                            si = client.GetInfo(serial);
                         }
                         // The measure command is sent only while the service reports a scan in
                         // progress and phones are connected, and it is repeated every cycle.
