@@ -167,9 +167,7 @@ namespace iolib.DeviceImplementations
             if (response.ResultCode != ERR_NONE)
                 throw new InvalidOperationException();
 
-            string serial = Encoding.ASCII.GetString(response.DataBlock);
-
-            return serial;
+            return Encoding.ASCII.GetString(response.DataBlock);
         }
 
         public byte[] GetSerialBytes()

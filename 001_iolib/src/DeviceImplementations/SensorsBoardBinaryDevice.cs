@@ -55,9 +55,7 @@ namespace iolib.DeviceImplementations
             if (response.ResultCode != ERR_NONE)
                 throw new InvalidOperationException();
 
-            string serial = System.Text.Encoding.ASCII.GetString(response.DataBlock);
-
-            return serial;
+            return System.Text.Encoding.ASCII.GetString(response.DataBlock);
         }
         public byte[] GetSerialBytes()
         {
@@ -118,9 +116,7 @@ namespace iolib.DeviceImplementations
             if (response.ResultCode != ERR_NONE)
                 throw new InvalidOperationException();
 
-            DeviceStatusSensorsBoard status = new DeviceStatusSensorsBoard(response.DataBlock);
-
-            return status;
+            return new DeviceStatusSensorsBoard(response.DataBlock);
         }
 
         /// <summary>
@@ -176,7 +172,6 @@ namespace iolib.DeviceImplementations
                 Packet response = ProcessCommand(0x09, rawPacket.ToArray(), false);
                 if (response.ResultCode != ERR_NONE)
                     throw new InvalidOperationException();
-                return;
             }
         }
 
@@ -244,8 +239,7 @@ namespace iolib.DeviceImplementations
                 {
                     // The first reply byte is skipped; the value is the second byte.
                     reader.ReadByte();
-                    byte value = reader.ReadByte();
-                    return value;
+                    return reader.ReadByte();
                 }
             }
         }
@@ -264,7 +258,7 @@ namespace iolib.DeviceImplementations
             {
                 using (BinaryWriter writer = new BinaryWriter(rawPacket))
                 {
-                    writer.Write((int)(isStart ? 0 : 1));
+                    writer.Write(isStart ? 0 : 1);
                     writer.Write(freq);
                     writer.Write((int)cycle);
                 }
@@ -395,9 +389,7 @@ namespace iolib.DeviceImplementations
                         Int16 rez = reader.ReadInt16();
 
                         // The sensor value is in tenths of a degree, so a raw 365 becomes 36.5.
-                        float value = rez / 10F;
-
-                        return value;
+                        return rez / 10F;
                     }
                 }
 
@@ -429,9 +421,7 @@ namespace iolib.DeviceImplementations
                         reader.ReadByte();
                         reader.ReadByte();
                         // Humidity is the third reply byte as a whole number, widened to float.
-                        byte rez = reader.ReadByte();
-
-                        return rez;
+                        return reader.ReadByte();
                     }
                 }
             }
@@ -457,18 +447,14 @@ namespace iolib.DeviceImplementations
         
         public bool Activate(string activationCode)
         {
-            using (MemoryStream rawPack = new MemoryStream())
-            {
-                // Sends the code as ASCII with command 0x17; a failure throws rather than
-                // returning false, so true is the only return value.
-                Packet response = ProcessCommand(0x17, System.Text.Encoding.ASCII.GetBytes(activationCode), false);
+            // Sends the code as ASCII with command 0x17; a failure throws rather than
+            // returning false, so true is the only return value.
+            Packet response = ProcessCommand(0x17, System.Text.Encoding.ASCII.GetBytes(activationCode), false);
 
-                if (response.ResultCode != ERR_NONE)
-                    throw new InvalidOperationException();
+            if (response.ResultCode != ERR_NONE)
+                throw new InvalidOperationException();
 
-                return true;
-
-            }
+            return true;
         }
 
         public UInt16 GetKGRSensity()

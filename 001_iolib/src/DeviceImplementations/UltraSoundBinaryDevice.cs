@@ -57,9 +57,7 @@ namespace iolib.DeviceImplementations
             if (response.ResultCode != ERR_NONE)
                 throw new InvalidOperationException();
 
-            string serial = System.Text.Encoding.ASCII.GetString(response.DataBlock);
-
-            return serial;
+            return System.Text.Encoding.ASCII.GetString(response.DataBlock);
         }
 
         public byte[] GetSerialBytes()

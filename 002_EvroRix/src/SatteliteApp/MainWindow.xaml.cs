@@ -97,8 +97,8 @@ namespace SatteliteApp
             // does not finish.
             IsRunning = false;
 
-            DeviceSearchResetEvent.WaitOne((2 * DefaultWaitTime));
-            DeviceWorkerResetEvent.WaitOne((2 * DefaultWaitTime));
+            DeviceSearchResetEvent.WaitOne(2 * DefaultWaitTime);
+            DeviceWorkerResetEvent.WaitOne(2 * DefaultWaitTime);
         }
 
         /// <summary>
