@@ -43,7 +43,7 @@ namespace SatteliteApp
                 MessageBox.Show("Device init fail");
                 Shutdown();
                 return;
-            };
+            }
 
             if (!InitLocalization())
             {
